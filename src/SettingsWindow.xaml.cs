@@ -25,7 +25,8 @@ namespace PhasmoChrono
             settingsOriginal = appSettings;
 
             // clone profond
-            settingsTemp = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(appSettings));
+            var jsonOptions = new JsonSerializerOptions { NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
+            settingsTemp = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(appSettings, jsonOptions), jsonOptions);
 
             ApplyTempSettingsToUI();
             // The font list is built after ApplyTempSettingsToUI, and the current font is selected
