@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PhasmoChrono
+{
+    public partial class App : Application
+    {
+    }
+}
