@@ -50,7 +50,7 @@ namespace PhasmoChrono
             this.Loaded += (s, e) =>
             {
                 // This in-window handler and the global hook can both see the same key press while
-                // the window has focus, each toggling the timer.
+                // the window has focus, so OnKeyDown acts only when the hook is not installed.
                 Keyboard.AddKeyDownHandler(Application.Current.MainWindow, OnKeyDown);
                 StartParticleSystem();
             };
@@ -179,7 +179,7 @@ namespace PhasmoChrono
         {
             // Toggles the stopwatch. The first press starts from zero; the second stops it and
             // shows 00:00 rather than freezing the last time.
-            if (e.Key == activationKey)
+            if (e.Key == activationKey && !keyboardHook.IsInstalled)
             {
                 if (!isRunning)
                 {
