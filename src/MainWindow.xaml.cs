@@ -95,9 +95,8 @@ namespace PhasmoChrono
             string minStr = minutes.ToString("D2");
             string secStr = seconds.ToString("D2");
 
-            // Parsed on every tick. An unparseable or non-solid colour throws from
-            // ConvertFromString rather than reaching the fallback.
-            var highlightBrush = new BrushConverter().ConvertFromString(settings.HighlightColor) as SolidColorBrush
+            // Parsed on every tick. An unparseable or non-solid colour falls back to LimeGreen.
+            var highlightBrush = ParseBrush(settings.HighlightColor)
                                  ?? Brushes.LimeGreen;
 
             if (specialSeconds.Contains(totalSeconds))
@@ -242,9 +241,9 @@ namespace PhasmoChrono
 
         public void ApplySettings()
         {
-            var background = new BrushConverter().ConvertFromString(settings.BackgroundColor) as SolidColorBrush;
-            var border = new BrushConverter().ConvertFromString(settings.BorderColor) as SolidColorBrush;
-            var text = new BrushConverter().ConvertFromString(settings.TextColor) as SolidColorBrush;
+            var background = ParseBrush(settings.BackgroundColor);
+            var border = ParseBrush(settings.BorderColor);
+            var text = ParseBrush(settings.TextColor);
 
             if (background != null) OverlayBorder.Background = background;
             if (border != null) OverlayBorder.BorderBrush = border;
@@ -264,6 +263,15 @@ namespace PhasmoChrono
             // An unrecognised key name leaves the current activation key unchanged.
             if (Enum.TryParse(settings.ActivationKey, out Key parsedKey))
                 activationKey = parsedKey;
+        }
+
+        /// <summary>
+        /// Renvoie null pour une couleur illisible, pour que l'appelant garde sa couleur de repli.
+        /// </summary>
+        internal static SolidColorBrush? ParseBrush(string color)
+        {
+            try { return new BrushConverter().ConvertFromString(color) as SolidColorBrush; }
+            catch (FormatException) { return null; }
         }
 
         private void Window_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

@@ -54,16 +54,16 @@ namespace PhasmoChrono
         {
             // Couleurs
             if (BackgroundColorPreview != null)
-                BackgroundColorPreview.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(settingsTemp.BackgroundColor));
+                BackgroundColorPreview.Fill = MainWindow.ParseBrush(settingsTemp.BackgroundColor);
 
             if (BorderColorPreview != null)
-                BorderColorPreview.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(settingsTemp.BorderColor));
+                BorderColorPreview.Fill = MainWindow.ParseBrush(settingsTemp.BorderColor);
 
             if (TextColorPreview != null)
-                TextColorPreview.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(settingsTemp.TextColor));
+                TextColorPreview.Fill = MainWindow.ParseBrush(settingsTemp.TextColor);
 
             if (HighlightColorPreview != null)
-                HighlightColorPreview.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(settingsTemp.HighlightColor));
+                HighlightColorPreview.Fill = MainWindow.ParseBrush(settingsTemp.HighlightColor);
 
             // Logo
             if (!string.IsNullOrWhiteSpace(settingsTemp.LogoPath) && File.Exists(settingsTemp.LogoPath))
