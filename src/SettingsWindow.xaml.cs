@@ -297,11 +297,16 @@ namespace PhasmoChrono
             settingsTemp = new AppSettings(); // réinitialise avec des valeurs par défaut
 
             // Colours reach only the previews here. The size reaches the overlay because selecting
-            // it raises SizeComboBox_SelectionChanged.
+            // it raises SizeComboBox_SelectionChanged. The font is reselected in the list (none if
+            // it is not embedded) and applied to the overlay below.
             ApplyTempSettingsToUI();  // met à jour la fenêtre sans fermer
+            FontComboBox.SelectedItem = FontComboBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Content?.ToString() == settingsTemp.FontName);
 
             if (Application.Current.MainWindow is MainWindow main)
+            {
                 main.LogoImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(settingsTemp.LogoPath, UriKind.RelativeOrAbsolute));
+                main.ChronoText.FontFamily = new FontFamily(new Uri("pack://application:,,,/"), "./Fonts/#" + settingsTemp.FontName);
+            }
         }
 
         protected override void OnMouseDown(System.Windows.Input.MouseButtonEventArgs e)
