@@ -224,6 +224,8 @@ namespace PhasmoChrono
         {
             ChangeKeyButton.Content = "Appuyez sur une touche...";
             isWaitingForKey = true;
+            // Retiré d'abord : plusieurs clics n'attachent qu'un seul handler
+            this.KeyDown -= SettingsWindow_KeyDown;
             this.KeyDown += SettingsWindow_KeyDown;
         }
         private void SettingsWindow_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -231,9 +233,11 @@ namespace PhasmoChrono
             // Guards against key presses arriving when no capture is pending.
             if (!isWaitingForKey) return;
 
-            // Stores the Key enum name, for example "F5" for Key.F5.
-            settingsTemp.ActivationKey = e.Key.ToString();
-            ChangeKeyButton.Content = e.Key.ToString().ToUpper();
+            // Stores the Key enum name, for example "F5" for Key.F5. Alt arrives as Key.System,
+            // with the real key in SystemKey.
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            settingsTemp.ActivationKey = key.ToString();
+            ChangeKeyButton.Content = key.ToString().ToUpper();
 
             isWaitingForKey = false;
             // Unhooked after the first key, so later presses no longer change the setting.
