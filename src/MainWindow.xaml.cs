@@ -74,8 +74,7 @@ namespace PhasmoChrono
 
         private void UiTimer_Tick(object? sender, EventArgs e)
         {
-            var elapsed = stopwatch.Elapsed;
-            UpdateChronoDisplay(elapsed);
+            UpdateChronoDisplay(stopwatch.Elapsed);
         }
 
         /// <summary>
