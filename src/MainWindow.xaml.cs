@@ -197,9 +197,9 @@ namespace PhasmoChrono
             }
         }
 
-        private void GlobalKeyPressed(object? sender, Key e)
+        private void GlobalKeyPressed(object? sender, Key key)
         {
-            if (e == activationKey)
+            if (key == activationKey)
             {
                 // The hook event is marshalled onto the UI thread before touching the stopwatch,
                 // timer and TextBlock.
