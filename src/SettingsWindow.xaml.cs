@@ -15,7 +15,7 @@ namespace PhasmoChrono
     {
         private AppSettings settingsOriginal; // référence à l'objet original
         private AppSettings settingsTemp;     // objet temporaire pour modification avant sauvegarde
-        private bool isWaitingForKey = false; // en attente des toutes d'activation
+        private bool isWaitingForKey = false; // en attente de la touche d'activation
         private HelpWindow helpWindow;
         public SettingsWindow(AppSettings appSettings)
         {
